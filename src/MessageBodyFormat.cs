@@ -1,0 +1,9 @@
+namespace Rendario.Mail
+{
+    /// <summary>The format of a message body.</summary>
+    public enum MessageBodyFormat
+    {
+        Text,
+        Html
+    }
+}
