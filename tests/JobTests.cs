@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Rendario.Mail.Tests
 {
-    /// <summary>Runs the jobs against the stand-in Exchange server, which signs in CORP\alice with "secret".</summary>
+    /// <summary>Runs the jobs against the stand-in Exchange server.</summary>
     public sealed class JobTests : IDisposable
     {
         private readonly string maildrop = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());

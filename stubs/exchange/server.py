@@ -99,9 +99,9 @@ for option in '--port', '--maildrop', '--user', '--password':
     parser.add_argument(option)
 args = parser.parse_args()
 cert, key = (os.path.join(os.path.dirname(os.path.abspath(__file__)), name) for name in ('cert.pem', 'key.pem'))
-if not os.path.exists(cert):
-    subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '999', '-subj', '/CN=localhost',
-                    '-addext', 'subjectAltName=DNS:localhost', '-keyout', key, '-out', cert], check=True, capture_output=True)
+if not os.path.exists(cert):  # with a subject of its own, as Mono finds trusted certificates by subject
+    subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '999',
+                    '-subj', f'/CN=localhost/O={uuid.uuid4().hex}', '-addext', 'subjectAltName=DNS:localhost', '-keyout', key, '-out', cert], check=True, capture_output=True)
     subprocess.run(['cert-sync', '--user', cert], check=True, capture_output=True)
 os.makedirs(args.maildrop, exist_ok=True)
 server = ThreadingHTTPServer(('localhost', int(args.port)), Handler)
