@@ -87,11 +87,12 @@ class Handler(BaseHTTPRequestHandler):
                    'Content-Type', 'text/xml; charset=utf-8')
 
     def reply(self, status, text, header, value):
+        data = text.encode()
         self.send_response(status)
         self.send_header(header, value)
-        self.send_header('Content-Length', str(len(text.encode())))
+        self.send_header('Content-Length', str(len(data)))
         self.end_headers()
-        self.wfile.write(text.encode())
+        self.wfile.write(data)
 
 
 parser = argparse.ArgumentParser(description=__doc__)
