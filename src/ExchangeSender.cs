@@ -156,8 +156,7 @@ namespace Rendario.Mail
             HandleEwsMessages(response);
             // The root item id is the parent message with its updated change key, which the send
             // step needs.
-            var result = exchangeService.ExtractRootItemId(response);
-            return result;
+            return exchangeService.ExtractRootItemId(response);
         }
 
         private static void SendItem(IExchangeService exchangeService, ItemIdType itemId)
